@@ -127,12 +127,17 @@ namespace CardStatPreview.Tests
 
             Object.Destroy(ammo.gameObject);
             p.data.block = null;
-            p.data.weaponHandler = null;
             var card = Card("Card");
-            card.AddComponent<Gun>().damage = 2f;
+            var gun = card.AddComponent<Gun>();
+            gun.damage = 2f;
+            gun.ammo = 2;
             Child("Block", card, typeof(Block)).GetComponent<Block>().additionalBlocks = 1;
             shown = Simulate(p, card);
-            Assert.True(float.IsNaN(shown[(int)StatId.Damage]) && float.IsNaN(shown[(int)StatId.Ammo]) && float.IsNaN(shown[(int)StatId.Blocks]));
+            Assert.Equal(110f, shown[(int)StatId.Damage]);
+            Assert.True(float.IsNaN(shown[(int)StatId.Ammo]) && float.IsNaN(shown[(int)StatId.Blocks]));
+            p.data.weaponHandler = null;
+            shown = Simulate(p, card);
+            Assert.True(float.IsNaN(shown[(int)StatId.Damage]));
             Assert.Equal(100f, shown[(int)StatId.Health]);
         }
 
