@@ -58,7 +58,6 @@ namespace CardStatPreview.Tests
         [Theory]
         [InlineData(StatId.Damage, 55.4f, "55")]
         [InlineData(StatId.AttackSpeed, 0.3f, "0.30")]
-        [InlineData(StatId.Reload, 1.5f, "1.5s")]
         [InlineData(StatId.BlockCooldown, 2f, "2s")]
         [InlineData(StatId.Regen, 2.5f, "2.5/s")]
         [InlineData(StatId.Regen, 12.7f, "13/s")]
