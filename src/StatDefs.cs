@@ -88,7 +88,7 @@ namespace CardStatPreview
                 case StatId.Decay:
                 case StatId.BlockCooldown:
                     // 1.50 shows as 1.5s and 2.00 as 2s.
-                    return v.ToString("0.00").TrimEnd('0').TrimEnd('.') + "s";
+                    return v.ToString("0.00").TrimEnd('0').TrimEnd('.', ',') + "s";
                 // Below 10 one decimal is kept: 2.5 shows as 2.5/s, 12.7 as 13/s.
                 case StatId.Regen:
                     // health restored per second

@@ -62,7 +62,8 @@ namespace CardStatPreview
 
             // Multipliers carry no sign. For other amounts an explicit marker wins; where the
             // amount has none, the sign is inferred from CardInfoStat.positive: a positive line
-            // raises stats where higher is better (and inverse ones) and lowers the others.
+            // raises stats where higher is better (and inverse ones and attack speed, whose percent
+            // speeds the attack) and lowers the others.
             if (kind != AmountKind.Times)
             {
                 string sign = m.Groups["sign"].Value;
@@ -71,7 +72,7 @@ namespace CardStatPreview
                 {
                     // Example: a Reload line "0.5s" marked positive is on a lower-is-better stat,
                     // so it becomes -0.5.
-                    bool goodLine = StatDefs.Direction(stat) == Better.Higher || inverse
+                    bool goodLine = StatDefs.Direction(stat) == Better.Higher || inverse || stat == StatId.AttackSpeed
                         ? line.positive
                         : !line.positive;
                     if (!goodLine) num = -num;

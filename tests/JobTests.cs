@@ -60,11 +60,11 @@ namespace CardStatPreview.Tests
         {
             Load();
             Player(held: Line("Thorns", "+10%")).data.weaponHandler.gun.damage = 1.2f;
-            var modded = Card("Modded", Line("Damage", "+40%"), Line("Reload time", "0.5s"), Line("Thorns", "+15%"));
+            var modded = Card("Modded", Line("Damage", "+40%"), Line("Reload time", "0.5s"), Line("Thorns", "+15%"), Line("Attack speed", "25%"));
             var other = Card("Other");
             Pick(0, modded, other);
             Select(modded);
-            Assert.Equal(new[] { "Damage 66 ~92 green", "Reload time 2s ~1.5s green", "Thorns 10% ~25% green" }, Rows());
+            Assert.Equal(new[] { "Damage 66 ~92 green", "Attack speed 0.30 ~0.24 green", "Reload time 2s ~1.5s green", "Thorns 10% ~25% green" }, Rows());
             Assert.True(Visible("Foot"));
 
             CardStatPreview.PercentOfBase.Value = true;
