@@ -453,7 +453,7 @@ namespace CardStatPreview
             // The nameplate: the smallest filled graphic that brackets the text area,
             // otherwise a band just under the text.
             var plate = new Rect();
-            var haveDirect = false;
+            var havePlate = false;
             if (hasText)
             {
                 // Tolerance of 3% of the text height. For text 40 units tall, a graphic may fall
@@ -479,21 +479,21 @@ namespace CardStatPreview
                     {
                         area = a;
                         plate = r;
-                        haveDirect = true;
+                        havePlate = true;
                     }
                 }
-                if (!haveDirect)
+                if (!havePlate)
                 {
                     // Fallback plate: the text area extended downward by 12% of its height. For
                     // text 40 tall, the bottom edge moves 4.8 units lower.
                     plate = Rect.MinMaxRect(textRect.xMin, textRect.yMin - textRect.height * 0.12f, textRect.xMax, textRect.yMax);
-                    haveDirect = true;
+                    havePlate = true;
                 }
             }
             graphics.Clear();
             // On failure, measured stays false and the panel is not placed, so it fades out until
             // a retry succeeds.
-            if (!haveDirect || plate.width <= 0f || plate.height <= 0f) return;
+            if (!havePlate || plate.width <= 0f || plate.height <= 0f) return;
 
             // Anchor points below the plate, by a tenth of its width.
             var y = plate.yMin - plate.width * 0.10f;
@@ -774,9 +774,9 @@ namespace CardStatPreview
             UIKit.HL(border, 0f, 1, 1, 1, 1, TextAnchor.UpperLeft, true, true);
 
             // Sizes the border to its padded contents, which the fixed-width inner box sets.
-            var shadow = border.gameObject.AddComponent<ContentSizeFitter>();
-            shadow.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
-            shadow.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+            var fitter = border.gameObject.AddComponent<ContentSizeFitter>();
+            fitter.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+            fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             var fill = UIKit.Box(border.transform, FillColor, 13, "Inner");
             UIKit.VL(fill, 5f, 16, 16, 12, 13, TextAnchor.UpperLeft, true, false);
