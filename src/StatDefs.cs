@@ -8,7 +8,7 @@ namespace CardStatPreview
         /// Sizes every per-stat array, and those are indexed by (int)StatId, so each StatId used
         /// must be below this.
         /// </summary>
-        internal static readonly int Count = 23;
+        internal static readonly int Count = (int)StatId.Count;
 
         internal static string Name(StatId id) => id switch
         {
